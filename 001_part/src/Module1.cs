@@ -1,0 +1,916 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Runtime;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Policy;
+using System.Threading;
+
+internal partial class Module1
+{
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe static extern void* _getFiberPtrId();
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public extern static void _amsg_exit(int code);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	public extern static void __security_init_cookie();
+
+	[DllImport("", CallingConvention = CallingConvention.StdCall, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public extern static void Sleep(uint milliseconds);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public extern static void fn(string message, Exception innerException);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public extern static void fn(string message);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public extern static void fo();
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public extern static void fp(Exception innerException, Exception nestedException);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public extern static void fq(EventHandler handler);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public extern static void _cexit();
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static void* _encode_pointer(void* pointer);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static void* _decode_pointer(void* pointer);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static void* _encoded_null();
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static int __FrameUnwindFilter(_EXCEPTION_POINTERS* exceptionPointers);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static void* @new(uint size);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public extern static int __CxxQueryExceptionSize();
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static int __CxxDetectRethrow(void* exception);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static int __CxxRegisterExceptionObject(void* exception, void* storage);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static void __CxxUnregisterExceptionObject(void* storage, int rethrow);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static int __CxxExceptionFilter(void* exception, void* type, int flags, void* copy);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static void* memset(void* destination, int value, uint count);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static void delete(void* pointer);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public extern static int _purecall();
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static uint fread(void* buffer, uint size, uint count, _iobuf* stream);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static uint wcslen(char* text);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static int fclose(_iobuf* stream);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static _iobuf* _wfopen(char* fileName, char* mode);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static int fseek(_iobuf* stream, int offset, int origin);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static int ftell(_iobuf* stream);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static int wcscat_s(char* destination, uint size, char* source);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static int wcscpy_s(char* destination, uint size, char* source);
+
+	[DllImport("", CallingConvention = CallingConvention.StdCall, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static int CertFreeCertificateContext(_CERT_CONTEXT* context);
+
+	[DllImport("", CallingConvention = CallingConvention.StdCall, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static int CertCloseStore(void* store, uint flags);
+
+	[DllImport("", CallingConvention = CallingConvention.StdCall, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static _CERT_CONTEXT* CertEnumCertificatesInStore(void* store, _CERT_CONTEXT* previousContext);
+
+	[DllImport("", CallingConvention = CallingConvention.StdCall, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static int CertGetCertificateContextProperty(_CERT_CONTEXT* context, uint propertyId, void* data, uint* dataSize);
+
+	[DllImport("", CallingConvention = CallingConvention.StdCall, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static void* PFXImportCertStore(_CRYPTOAPI_BLOB* pfx, char* password, uint flags);
+
+	[DllImport("", CallingConvention = CallingConvention.StdCall, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static int PFXIsPFXBlob(_CRYPTOAPI_BLOB* pfx);
+
+	[DllImport("", CallingConvention = CallingConvention.StdCall, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static int CryptAcquireContextW(uint* provider, char* container, char* providerName, uint providerType, uint flags);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public unsafe extern static int wcsncpy_s(char* destination, uint size, char* source, uint count);
+
+	[FixedAddressValueType]
+	internal static int uninitializeStarted;
+
+	[FixedAddressValueType]
+	internal static b.Progress.State firstInitState;
+
+	[FixedAddressValueType]
+	internal static bool initFlag;
+
+	[FixedAddressValueType]
+	internal static b.Progress.State secondInitState;
+
+	[FixedAddressValueType]
+	internal static int moduleInitialized;
+
+	[FixedAddressValueType]
+	internal static b.Progress.State thirdInitState;
+
+	[FixedAddressValueType]
+	internal static b.Progress.State fourthInitState;
+
+	[FixedAddressValueType]
+	internal static uint __exit_list_size_app_domain;
+
+	[FixedAddressValueType]
+	internal unsafe static delegate*<void>* __onexitbegin_app_domain;
+
+	[FixedAddressValueType]
+	internal unsafe static delegate*<void>* __onexitend_app_domain;
+
+	[FixedAddressValueType]
+	internal unsafe static void* lockHandle;
+
+	[FixedAddressValueType]
+	internal static int lockRefCount;
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsInDllMain()
+	{
+		return __native_dllmain_reason != uint.MaxValue;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsInProcessAttach()
+	{
+		return __native_dllmain_reason == 1U;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsInProcessDetach()
+	{
+		return __native_dllmain_reason == 0U;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsInVcclrit()
+	{
+		return __native_vcclrit_reason != uint.MaxValue;
+	}
+
+	/// <summary>
+	/// A reason of uint.MaxValue means the code is not inside DllMain. Managed code is allowed
+	/// there, or under vcclrit, and otherwise only when the reason is neither attach (1) nor detach
+	/// (0).
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsSafeForManagedCode()
+	{
+		if (!IsInDllMain())
+		{
+			return true;
+		}
+		if (IsInVcclrit())
+		{
+			return true;
+		}
+		return !IsInProcessAttach() && !IsInProcessDetach();
+	}
+
+	internal unsafe static int KeepAliveCallback(void* cookie)
+	{
+		GC.KeepAlive(int.MaxValue);
+		return 0;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool NeedsInitialization()
+	{
+		return (cy() && !az) || (cz() && !bb && __native_startup_state == __enative_startup_state.__uninitialized);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool NeedsUninitialization()
+	{
+		return ba;
+	}
+
+	internal static void ResetModuleInitialized()
+	{
+		moduleInitialized = 0;
+	}
+
+	internal static void ResetUninitializeStarted()
+	{
+		uninitializeStarted = 0;
+	}
+
+	internal static void ResetInitFlag()
+	{
+		initFlag = false;
+	}
+
+	internal static void ResetThirdInitState()
+	{
+		thirdInitState = b.Progress.State.NotStarted;
+	}
+
+	internal static void ResetSecondInitState()
+	{
+		secondInitState = b.Progress.State.NotStarted;
+	}
+
+	internal static void ResetFourthInitState()
+	{
+		fourthInitState = b.Progress.State.NotStarted;
+	}
+
+	internal static void ResetFirstInitState()
+	{
+		firstInitState = b.Progress.State.NotStarted;
+	}
+
+	internal unsafe static void InitializeDefaultDomain(b.LanguageSupport* languageSupport)
+	{
+		SetHandleTarget((e*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		dc();
+	}
+
+	[DebuggerStepThrough]
+	internal unsafe static void InitializeUninitializer(b.LanguageSupport* languageSupport)
+	{
+		SetHandleTarget((e*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
+		fq(new EventHandler(DomainUnload));
+	}
+
+	internal static void UninitializeAppDomain()
+	{
+		_app_exit_callback();
+	}
+
+	/// <summary>
+	/// _cexit runs only when bk is set. The startup state is then reset so a later load can
+	/// initialize again.
+	/// </summary>
+	internal unsafe static int UninitializeDefaultDomain(void* cookie)
+	{
+		_exit_callback();
+		az = false;
+		if (bk)
+		{
+			_cexit();
+			__native_startup_state = __enative_startup_state.__uninitialized;
+			bk = false;
+		}
+		bb = false;
+		return 0;
+	}
+
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[PrePrepareMethod]
+	internal static void DomainUnload(object source, EventArgs arguments)
+	{
+		// Exchange makes the unload work run at most once, even if the event fires again. Only the
+		// caller that brings bc to zero runs du.
+		if (moduleInitialized != 0 && Interlocked.Exchange(ref uninitializeStarted, 1) == 0)
+		{
+			bool isLast = Interlocked.Decrement(ref bc) == 0;
+			_app_exit_callback();
+			if (isLast)
+			{
+				du();
+			}
+		}
+	}
+
+	/// <summary>
+	/// Any failure during cleanup is passed to fp together with the exception that triggered it, so
+	/// neither exception is lost.
+	/// </summary>
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[DebuggerStepThrough]
+	internal unsafe static void Cleanup(b.LanguageSupport* languageSupport, Exception innerException)
+	{
+		try
+		{
+			bool isLast = Interlocked.Decrement(ref bc) == 0;
+			UninitializeAppDomain();
+			if (isLast)
+			{
+				du();
+			}
+		}
+		catch (Exception nestedException)
+		{
+			fp(innerException, nestedException);
+		}
+		catch
+		{
+			fp(innerException, null);
+		}
+	}
+
+	/// <summary>
+	/// The counter is raised inside an empty try's finally block, so a thread abort cannot land
+	/// between the increment and the flag. The flag makes sure Cleanup decrements only a counter
+	/// that was actually raised.
+	/// </summary>
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[DebuggerStepThrough]
+	internal unsafe static void Initialize(b.LanguageSupport* languageSupport)
+	{
+		bool counted = false;
+		RuntimeHelpers.PrepareConstrainedRegions();
+		try
+		{
+			SetHandleTarget((e*)languageSupport, "The C++ module failed to load.\n");
+			RuntimeHelpers.PrepareConstrainedRegions();
+			try
+			{
+			}
+			finally
+			{
+				Interlocked.Increment(ref bc);
+				counted = true;
+			}
+			dr(languageSupport);
+		}
+		catch (Exception exception)
+		{
+			if (counted)
+			{
+				Cleanup(languageSupport, exception);
+			}
+			// The message stored in the handle target selects which load failure fn reports. It is
+			// always set before any step that can throw.
+			fn(GetHandleTarget((e*)languageSupport), exception);
+		}
+		catch
+		{
+			if (counted)
+			{
+				Cleanup(languageSupport, null);
+			}
+			fn(GetHandleTarget((e*)languageSupport), null);
+		}
+	}
+
+	internal unsafe static b.LanguageSupport* CreateLanguageSupport(b.LanguageSupport* languageSupport)
+	{
+		CreateHandle((e*)languageSupport);
+		return languageSupport;
+	}
+
+	internal unsafe static void DestroyLanguageSupport(b.LanguageSupport* languageSupport)
+	{
+		FreeHandle((e*)languageSupport);
+	}
+
+	/// <summary>
+	/// The GCHandle is stored as an int in the first four bytes of the struct. SetHandleTarget and
+	/// GetHandleTarget read it back from there, so CreateHandle must run first.
+	/// </summary>
+	[DebuggerStepThrough]
+	internal unsafe static e* CreateHandle(e* handle)
+	{
+		IntPtr pointer = (IntPtr)GCHandle.Alloc(null);
+		*(int*)handle = (int)pointer;
+		return handle;
+	}
+
+	[DebuggerStepThrough]
+	internal unsafe static void FreeHandle(e* handle)
+	{
+		GCHandle gcHandle = (GCHandle)new IntPtr(*(int*)handle);
+		gcHandle.Free();
+		*(int*)handle = 0;
+	}
+
+	[DebuggerStepThrough]
+	internal unsafe static e* SetHandleTarget(e* handle, string message)
+	{
+		GCHandle gcHandle = (GCHandle)new IntPtr(*(int*)handle);
+		gcHandle.Target = message;
+		return handle;
+	}
+
+	internal unsafe static string GetHandleTarget(e* handle)
+	{
+		GCHandle gcHandle = (GCHandle)new IntPtr(*(int*)handle);
+		return (string)gcHandle.Target;
+	}
+
+	[DebuggerStepThrough]
+	internal unsafe static ValueType GetLockHandle()
+	{
+		if (lockHandle != null)
+		{
+			return GCHandle.FromIntPtr(new IntPtr(lockHandle));
+		}
+		return null;
+	}
+
+	[DebuggerStepThrough]
+	internal unsafe static void SetLockObject(object value)
+	{
+		lockHandle = null;
+		eg(value);
+	}
+
+	[DebuggerStepThrough]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsLockCreated()
+	{
+		return eh() != null;
+	}
+
+	/// <summary>
+	/// The first reference creates the lock object and resets the count. Every later call only adds
+	/// to the count.
+	/// </summary>
+	[DebuggerStepThrough]
+	internal unsafe static void AddLockReference()
+	{
+		if (!IsLockCreated())
+		{
+			object value = new object();
+			lockHandle = null;
+			eg(value);
+			lockRefCount = 0;
+		}
+		lockRefCount = lockRefCount + 1;
+	}
+
+	/// <summary>
+	/// Dropping the last reference calls ei. Calls must be paired with AddLockReference, or the
+	/// count goes negative and ei is never reached.
+	/// </summary>
+	[DebuggerStepThrough]
+	internal static void RemoveLockReference()
+	{
+		lockRefCount = lockRefCount - 1;
+		if (lockRefCount == 0)
+		{
+			ei();
+		}
+	}
+
+	[DebuggerStepThrough]
+	internal static void EnterLock()
+	{
+		Monitor.Enter(eh());
+	}
+
+	[DebuggerStepThrough]
+	internal static void ExitLock()
+	{
+		Monitor.Exit(eh());
+	}
+
+	/// <summary>
+	/// Returns false without blocking when no lock exists. The caller should call TryExitLock only
+	/// after a true result.
+	/// </summary>
+	[DebuggerStepThrough]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool TryEnterLock()
+	{
+		bool result = false;
+		if (IsLockCreated())
+		{
+			Monitor.Enter(eh());
+			result = true;
+		}
+		return result;
+	}
+
+	[DebuggerStepThrough]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool TryExitLock()
+	{
+		bool result = false;
+		if (IsLockCreated())
+		{
+			Monitor.Exit(eh());
+			result = true;
+		}
+		return result;
+	}
+
+	[DebuggerStepThrough]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool AddLockReferenceAndCheck()
+	{
+		AddLockReference();
+		return IsLockCreated();
+	}
+
+	[DebuggerStepThrough]
+	internal static void ReleaseLockReference()
+	{
+		lockRefCount = lockRefCount - 1;
+		if (lockRefCount == 0)
+		{
+			ei();
+		}
+	}
+
+	/// <summary>
+	/// 128 bytes hold 32 entries of four bytes each, and the list starts empty with its begin and
+	/// end pointers equal. The stored pointer is encoded, so it must be decoded before use.
+	/// </summary>
+	[DebuggerStepThrough]
+	internal unsafe static int _initatexit_m()
+	{
+		bool flag = true;
+		int result = 0;
+		if (AddLockReferenceAndCheck() == flag)
+		{
+			bp = (delegate*<void>*)_encode_pointer(Marshal.AllocHGlobal(128).ToPointer());
+			bq = bp;
+			bo = 32U;
+			result = 1;
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// Returns 1 whether or not the list was created.
+	/// </summary>
+	[DebuggerStepThrough]
+	internal unsafe static int _initatexit_app_domain()
+	{
+		bool flag = true;
+		if (AddLockReferenceAndCheck() == flag)
+		{
+			__onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(Marshal.AllocHGlobal(128).ToPointer());
+			__onexitend_app_domain = __onexitbegin_app_domain;
+			__exit_list_size_app_domain = 32U;
+			return 1;
+		}
+		return 1;
+	}
+
+	[DebuggerStepThrough]
+	internal static ModuleHandle GetModuleHandle()
+	{
+		return typeof(b.ThisModule).Module.ModuleHandle;
+	}
+
+	/// <summary>
+	/// The token is resolved against this module's handle, so it must refer to a method defined in
+	/// this module.
+	/// </summary>
+	[DebuggerStepThrough]
+	internal unsafe static delegate*<void*> ResolveFunctionPointer(delegate*<void*> methodToken)
+	{
+		return (delegate*<void*>)GetModuleHandle().ResolveMethodHandle((int)methodToken).GetFunctionPointer().ToPointer();
+	}
+
+	/// <summary>
+	/// Fills _N characters with _C and returns the start pointer, not the end. A count of zero
+	/// writes nothing.
+	/// </summary>
+	internal unsafe static char* wmemset(char* _S, [MarshalAs(UnmanagedType.U2)] char _C, uint _N)
+	{
+		char* result;
+		for (result = _S; 0U < _N; _N -= 1U)
+		{
+			*result = _C;
+			result += 1;
+		}
+		return _S;
+	}
+
+	/// <summary>
+	/// Copies 512 UTF-16 units starting at offset 4, which is the 1024-byte message buffer spanning
+	/// offsets 4 to 1027. Other fields are left untouched.
+	/// </summary>
+	internal unsafe static ICryptoWrapper* CopyWrapper(ICryptoWrapper* wrapper, ICryptoWrapper* source)
+	{
+		uint num = 0U;
+		while (num < 512U)
+		{
+			*(ushort*)((byte*)wrapper + 4 + num * 2U) = *(ushort*)((byte*)source + 4 + num * 2U);
+			num += 1U;
+		}
+		return wrapper;
+	}
+
+	internal unsafe static void DeleteWrapper(ICryptoWrapper* instance)
+	{
+		CryptoWrapper* ptr = (CryptoWrapper*)instance;
+		void* ptr2;
+		if (ptr != null)
+		{
+			ptr2 = DestroyWrapper(ptr, 1U);
+			return;
+		}
+		ptr2 = null;
+	}
+
+	/// <summary>
+	/// fa runs in every case. The memory itself is released only when bit 0 of flags is set, which
+	/// lets the same routine serve objects that are not heap-owned.
+	/// </summary>
+	internal unsafe static void* DestroyWrapper(CryptoWrapper* wrapper, uint flags)
+	{
+		fa(wrapper);
+		if ((flags & 1U) != 0U)
+		{
+			delete(wrapper);
+		}
+		void* result = wrapper;
+		return result;
+	}
+
+	/// <summary>
+	/// Adds the certificate to the current user's personal store unless an equal certificate is
+	/// already there, so repeated calls do not create duplicates.
+	/// </summary>
+	internal unsafe static void AddCertificateToStore(CryptoWrapper* wrapper, X509Certificate2 x509)
+	{
+		X509Store x509Store = null;
+		x509Store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+		// The store must be opened ReadWrite, because Add fails on a store opened read-only.
+		x509Store.Open(OpenFlags.ReadWrite);
+		if (!x509Store.Certificates.Contains(x509))
+		{
+			x509Store.Add(x509);
+		}
+		x509Store.Close();
+	}
+
+	/// <summary>
+	/// Returns 8 when no certificate has the code-signing usage, 9 when none of those is valid now,
+	/// 10 when none of the valid ones has a private key, and 0 otherwise. Matches are appended to
+	/// destcoll, which is not cleared first.
+	/// </summary>
+	internal unsafe static int FilterCodeSigningCertificates(CryptoWrapper* wrapper, X509Certificate2Collection srccoll, X509Certificate2Collection destcoll)
+	{
+		X509Certificate2Collection x509Certificate2Collection = null;
+		X509Certificate2Collection x509Certificate2Collection2 = null;
+		IEnumerator enumerator = null;
+		X509Certificate2 x509Certificate = null;
+		int num = 0;
+		// The OID is the code-signing extended key usage. Passing false to Find keeps certificates
+		// that fail chain validation.
+		x509Certificate2Collection = srccoll.Find(X509FindType.FindByApplicationPolicy, "1.3.6.1.5.5.7.3.3", false);
+		int result;
+		if (x509Certificate2Collection.Count <= 0)
+		{
+			num = 8;
+			result = num;
+		}
+		else
+		{
+			DateTime now = DateTime.Now;
+			// FindByTimeValid uses local time, so each certificate's validity window is checked
+			// against this machine's clock.
+			x509Certificate2Collection2 = x509Certificate2Collection.Find(X509FindType.FindByTimeValid, now, false);
+			if (x509Certificate2Collection2.Count <= 0)
+			{
+				num = 9;
+				result = num;
+			}
+			else
+			{
+				enumerator = x509Certificate2Collection2.GetEnumerator();
+				while (enumerator.MoveNext())
+				{
+					x509Certificate = (X509Certificate2)enumerator.Current;
+					if (x509Certificate.HasPrivateKey)
+					{
+						destcoll.Add(x509Certificate);
+					}
+				}
+				// This check counts everything in destcoll, so entries already present before the
+				// call also prevent result 10.
+				if (destcoll.Count <= 0)
+				{
+					num = 10;
+				}
+				result = num;
+			}
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// Returns 7 when no certificate matches, 0 on a match, 5 for a CryptographicException and 1
+	/// for any other exception. The thumbprint must be a null-terminated wide string.
+	/// </summary>
+	internal unsafe static int FindCertificateByThumbprint(CryptoWrapper* wrapper, char* thumbprint)
+	{
+		int num = 7;
+		// Clears the 512-character message buffer at offset 4 so a message from an earlier call is
+		// never read back after a success.
+		wmemset((char*)((byte*)wrapper + 4), '\0', 512U);
+		int result;
+		try
+		{
+			X509Store x509Store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+			x509Store.Open(OpenFlags.OpenExistingOnly);
+			X509Certificate2Collection certificates = x509Store.Certificates;
+			foreach (object obj in certificates)
+			{
+				X509Certificate2 x509Certificate = (X509Certificate2)obj;
+				// The comparison ignores case, so a lowercase hex thumbprint still matches the
+				// uppercase form the certificate reports.
+				if (x509Certificate.Thumbprint.Equals(new string(thumbprint), StringComparison.CurrentCultureIgnoreCase))
+				{
+					num = 0;
+					break;
+				}
+			}
+			x509Store.Close();
+		}
+		catch (CryptographicException ex)
+		{
+			// The exception text is copied into the wrapper's message buffer. wcscpy_s is given
+			// 512 characters, which matches the buffer that was cleared above.
+			int num2 = (int)Marshal.StringToHGlobalUni(ex.Message);
+			wcscpy_s((char*)((byte*)wrapper + 4), 512U, (char*)num2);
+			num = 5;
+		}
+		catch (Exception ex2)
+		{
+			int num3 = (int)Marshal.StringToHGlobalUni(ex2.Message);
+			wcscpy_s((char*)((byte*)wrapper + 4), 512U, (char*)num3);
+			num = 1;
+		}
+		result = num;
+		return result;
+	}
+
+	/// <summary>
+	/// Returns 0 and sets *detail when the named permission is found in the named permission set,
+	/// and -1 otherwise. Any detail string left by the previous call is freed first, so a pointer
+	/// handed out earlier becomes invalid.
+	/// </summary>
+	internal unsafe static int GetPermissionDetail(CryptoWrapper* wrapper, char* psname, char* capname, char** detail)
+	{
+		string text = null;
+		// The detail buffer at offset 1036 belongs to the wrapper. It is released here and
+		// released again whenever a later call replaces it.
+		if (*(char**)((byte*)wrapper + 1036) != null)
+		{
+			delete(*(void**)((byte*)wrapper + 1036));
+			*(char**)((byte*)wrapper + 1036) = null;
+		}
+		text = new string(psname);
+		IEnumerator policyLevels = SecurityManager.PolicyHierarchy();
+		while (policyLevels.MoveNext())
+		{
+			PolicyLevel policyLevel = (PolicyLevel)policyLevels.Current;
+			// Only the Machine policy level is searched. A set defined only at the Enterprise or
+			// User level is never found.
+			if (policyLevel.Label == "Machine")
+			{
+				IList namedPermissionSets = policyLevel.NamedPermissionSets;
+				foreach (object obj2 in namedPermissionSets)
+				{
+					NamedPermissionSet namedPermissionSet = (NamedPermissionSet)obj2;
+					if (namedPermissionSet.Name == text)
+					{
+						string text2 = new string(capname);
+						foreach (object obj3 in namedPermissionSet)
+						{
+							CodeAccessPermission codeAccessPermission = (CodeAccessPermission)obj3;
+							// The permission is matched by the short type name, without the
+							// namespace, and the match is case-sensitive.
+							if (codeAccessPermission.GetType().Name == text2)
+							{
+								text = codeAccessPermission.ToString();
+								// Line breaks become spaces so the caller gets the permission's
+								// text on a single line.
+								text = text.Replace('\n', ' ');
+								text = text.Replace('\r', ' ');
+								uint num = (uint)(text.Length + 1);
+								int num2 = (int)Marshal.StringToHGlobalUni(text);
+								*(char**)((byte*)wrapper + 1036) = (char*)@new((num <= 2147483647U) ? (num * 2U) : uint.MaxValue);
+								// The size passed to wcscpy_s is in characters (11 in the example
+								// above), which matches the 22-byte allocation.
+								wcscpy_s(*(char**)((byte*)wrapper + 1036), (uint)(text.Length + 1), (char*)num2);
+								*detail = *(char**)((byte*)wrapper + 1036);
+								return 0;
+							}
+						}
+					}
+				}
+			}
+		}
+		return -1;
+	}
+}
