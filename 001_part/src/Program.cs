@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography.X509Certificates;
 
 /// <summary>
 /// The program's start: runs the command named by its first argument on one CryptoWrapper.
@@ -12,8 +13,35 @@ internal class Program
 		int result;
 		switch (args.Length == 0 ? "" : args[0])
 		{
+			case "find" when args.Length == 2:
+				fixed (char* thumbprint = args[1])
+				{
+					result = Module1.FindCertificateByThumbprint(wrapper, thumbprint);
+				}
+				Console.WriteLine(result + " " + new string((char*)((byte*)wrapper + 4)));
+				break;
+			case "import" when args.Length == 2 || args.Length == 3:
+				X509Certificate2Collection certificates = new X509Certificate2Collection();
+				certificates.Import(args[1], args.Length == 3 ? args[2] : null, X509KeyStorageFlags.PersistKeySet);
+				X509Certificate2Collection kept = new X509Certificate2Collection();
+				result = Module1.FilterCodeSigningCertificates(wrapper, certificates, kept);
+				foreach (X509Certificate2 certificate in kept)
+				{
+					Module1.AddCertificateToStore(wrapper, certificate);
+					Console.WriteLine(certificate.Thumbprint);
+				}
+				Console.WriteLine(result);
+				break;
+			case "permission" when args.Length == 3:
+				char* detail = null;
+				fixed (char* setName = args[1], permissionName = args[2])
+				{
+					result = Module1.GetPermissionDetail(wrapper, setName, permissionName, &detail);
+				}
+				Console.WriteLine(result + " " + new string(detail));
+				break;
 			default:
-				Console.WriteLine("usage: Program COMMAND");
+				Console.WriteLine("usage: Program find THUMBPRINT | import FILE [PASSWORD] | permission SETNAME PERMISSION");
 				result = 2;
 				break;
 		}
