@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 
 /// <summary>
@@ -40,8 +43,20 @@ internal class Program
 				}
 				Console.WriteLine(result + " " + new string(detail));
 				break;
+			case "inspect" when args.Length == 2:
+				string path = Path.GetFullPath(args[1]);
+				Module1.s_pszFileName = (char*)Marshal.StringToHGlobalUni(path);
+				AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve += MyAssemblyResolver.MyReflectionOnlyResolver;
+				AppDomain.CurrentDomain.AssemblyResolve += MyAssemblyResolver.MyResolver;
+				foreach (Type type in Assembly.ReflectionOnlyLoadFrom(path).GetTypes())
+				{
+					Console.WriteLine(type.FullName + " : " + type.BaseType);
+				}
+				Console.WriteLine(Assembly.Load(AssemblyName.GetAssemblyName(path)).FullName);
+				result = 0;
+				break;
 			default:
-				Console.WriteLine("usage: Program find THUMBPRINT | import FILE [PASSWORD] | permission SETNAME PERMISSION");
+				Console.WriteLine("usage: Program find THUMBPRINT | import FILE [PASSWORD] | permission SETNAME PERMISSION | inspect FILE");
 				result = 2;
 				break;
 		}
