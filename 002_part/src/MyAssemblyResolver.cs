@@ -13,17 +13,21 @@ internal class MyAssemblyResolver
 
         try
         {
-            fs = new FileStream(filename, FileMode.Open);
+            fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             // The length is cast to int, so the whole file must fit in one array.
             buffer = new byte[(int)fs.Length];
             fs.Read(buffer, 0, buffer.Length);
-            fs.Close();
 
             return buffer;
         }
         catch (FileNotFoundException e)
         {
             throw new Exception("Compilation setup failed. System couldn't find the following library:\n" + filename);
+        }
+        finally
+        {
+            if (fs != null)
+                fs.Close();
         }
     }
 
@@ -36,12 +40,15 @@ internal class MyAssemblyResolver
         // Runs before the try below, so a missing file surfaces as loadFile's exception, not this
         // method's.
         rawAssembly = loadFile(pszFileName);
+        // The inspected file answers its own name; any other reference is read as
+        // "<simple name>.dll" beside it.
+        AssemblyName requested = new AssemblyName(args.Name);
+        if (requested.Name != AssemblyName.GetAssemblyName(pszFileName).Name)
+            rawAssembly = loadFile(Path.Combine(Path.GetDirectoryName(pszFileName), requested.Name + ".dll"));
 
         try
         { 
             AppDomain loadingDomain = sender as AppDomain; 
-            // Whatever reference is requested, the bytes loaded are always those of the inspected
-            // file, not of args.Name.
             loadedAssembly = loadingDomain.Load(rawAssembly); 
         }
         catch (FileNotFoundException e)
@@ -64,7 +71,7 @@ internal class MyAssemblyResolver
         // The dependency is looked up only as "<simple name>.dll" beside the inspected file;
         // version, culture and key in args.Name are ignored here but are kept for the fallback
         // lookup below.
-        dependencyPath = Path.GetDirectoryName(pszFileName) + "\\" + dependency.Name + ".dll";
+        dependencyPath = Path.Combine(Path.GetDirectoryName(pszFileName), dependency.Name + ".dll");
 
         if (File.Exists(dependencyPath))
             loadedAssembly = Assembly.ReflectionOnlyLoadFrom(dependencyPath);
