@@ -852,12 +852,14 @@ internal partial class Module1
 			// 512 characters, which matches the buffer that was cleared above.
 			IntPtr num2 = Marshal.StringToHGlobalUni(ex.Message);
 			wcscpy_s((char*)((byte*)wrapper + 4), 512U, (char*)num2);
+			Marshal.FreeHGlobal(num2);
 			num = 5;
 		}
 		catch (Exception ex2)
 		{
 			IntPtr num3 = Marshal.StringToHGlobalUni(ex2.Message);
 			wcscpy_s((char*)((byte*)wrapper + 4), 512U, (char*)num3);
+			Marshal.FreeHGlobal(num3);
 			num = 1;
 		}
 		result = num;
@@ -913,6 +915,7 @@ internal partial class Module1
 								// The size passed to wcscpy_s is in characters (11 in the example
 								// above), which matches the 22-byte allocation.
 								wcscpy_s(*(char**)((byte*)wrapper + 1036), (uint)(text.Length + 1), (char*)num2);
+								Marshal.FreeHGlobal(num2);
 								*detail = *(char**)((byte*)wrapper + 1036);
 								return 0;
 							}
