@@ -14,28 +14,28 @@ internal partial class Module1
 
 	internal static __enative_startup_state __native_startup_state;
 
-	internal static bool az;
+	internal static bool perProcessInitialized;
 
-	internal static bool ba;
+	internal static bool isDefaultDomain;
 
-	internal static bool bb;
+	internal static bool nativeInitialized;
 
-	internal static int bc;
+	internal static int domainCount;
 
-	internal static bool bk;
+	internal static bool nativeNeedsExit;
 
-	internal static uint bo;
+	internal static uint __exit_list_size_m;
 
-	internal unsafe static void** bp;
+	internal unsafe static void** __onexitbegin_m;
 
-	internal unsafe static void** bq;
+	internal unsafe static void** __onexitend_m;
 
 	/// <summary>
 	/// The first use of Module1 loads the module, as a C++/CLI module constructor does.
 	/// </summary>
 	unsafe static Module1()
 	{
-		b.LanguageSupport languageSupport;
+		CrtImplementationDetails.LanguageSupport languageSupport;
 		CreateLanguageSupport(&languageSupport);
 		try
 		{
@@ -51,7 +51,7 @@ internal partial class Module1
 	/// The module has a process-wide exit list to set up.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool cy()
+	internal static bool HasPerProcess()
 	{
 		return true;
 	}
@@ -60,7 +60,7 @@ internal partial class Module1
 	/// The module uses the C runtime, whose streams _cexit flushes.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool cz()
+	internal static bool HasNative()
 	{
 		return true;
 	}
@@ -70,57 +70,57 @@ internal partial class Module1
 	/// domain has InitializeDefaultDomain run them when they are still to do. Every domain then runs
 	/// its own step and registers DomainUnload.
 	/// </summary>
-	internal unsafe static void dr(b.LanguageSupport* languageSupport)
+	internal unsafe static void RunLoadSteps(CrtImplementationDetails.LanguageSupport* languageSupport)
 	{
 		initFlag = AppDomain.CurrentDomain.IsDefaultAppDomain();
-		ba = initFlag;
+		isDefaultDomain = initFlag;
 		if (initFlag)
 		{
-			SetHandleTarget((e*)languageSupport, "The C++ module failed to load during native initialization.\n");
-			firstInitState = b.Progress.State.Started;
+			SetHandleTarget((GCRoot*)languageSupport, "The C++ module failed to load during native initialization.\n");
+			nativeInitState = CrtImplementationDetails.Progress.State.Started;
 			__native_startup_state = __enative_startup_state.__initialized;
-			bb = true;
-			bk = true;
-			firstInitState = b.Progress.State.Finished;
-			SetHandleTarget((e*)languageSupport, "The C++ module failed to load during process initialization.\n");
-			secondInitState = b.Progress.State.Started;
+			nativeInitialized = true;
+			nativeNeedsExit = true;
+			nativeInitState = CrtImplementationDetails.Progress.State.Finished;
+			SetHandleTarget((GCRoot*)languageSupport, "The C++ module failed to load during process initialization.\n");
+			perProcessInitState = CrtImplementationDetails.Progress.State.Started;
 			_initatexit_m();
-			az = true;
-			secondInitState = b.Progress.State.Finished;
+			perProcessInitialized = true;
+			perProcessInitState = CrtImplementationDetails.Progress.State.Finished;
 		}
 		else if (NeedsInitialization())
 		{
 			InitializeDefaultDomain(languageSupport);
 		}
-		SetHandleTarget((e*)languageSupport, "The C++ module failed to load during appdomain initialization.\n");
-		thirdInitState = b.Progress.State.Started;
+		SetHandleTarget((GCRoot*)languageSupport, "The C++ module failed to load during appdomain initialization.\n");
+		appDomainInitState = CrtImplementationDetails.Progress.State.Started;
 		_initatexit_app_domain();
-		thirdInitState = b.Progress.State.Finished;
+		appDomainInitState = CrtImplementationDetails.Progress.State.Finished;
 		moduleInitialized = 1;
-		fourthInitState = b.Progress.State.Started;
+		uninitializerInitState = CrtImplementationDetails.Progress.State.Started;
 		InitializeUninitializer(languageSupport);
-		fourthInitState = b.Progress.State.Finished;
+		uninitializerInitState = CrtImplementationDetails.Progress.State.Finished;
 	}
 
 	/// <summary>
 	/// The default domain's native and per-process steps, each only when it is still to do.
 	/// </summary>
-	internal static void dc()
+	internal static void InitializeNativeAndPerProcess()
 	{
-		if (cz() && !bb)
+		if (HasNative() && !nativeInitialized)
 		{
 			__native_startup_state = __enative_startup_state.__initialized;
-			bb = true;
-			bk = true;
+			nativeInitialized = true;
+			nativeNeedsExit = true;
 		}
-		if (cy() && !az)
+		if (HasPerProcess() && !perProcessInitialized)
 		{
 			_initatexit_m();
-			az = true;
+			perProcessInitialized = true;
 		}
 	}
 
-	internal unsafe static void du()
+	internal unsafe static void UninitializeIfDefaultDomain()
 	{
 		if (NeedsUninitialization())
 		{
@@ -128,18 +128,18 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static void eg(object value)
+	internal unsafe static void AllocateLockHandle(object value)
 	{
 		lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
 	}
 
-	internal static object eh()
+	internal static object GetLockObject()
 	{
 		ValueType handle = GetLockHandle();
 		return handle == null ? null : ((GCHandle)handle).Target;
 	}
 
-	internal unsafe static void ei()
+	internal unsafe static void FreeLockHandle()
 	{
 		((GCHandle)GetLockHandle()).Free();
 		lockHandle = null;
@@ -152,7 +152,7 @@ internal partial class Module1
 
 	internal unsafe static void _exit_callback()
 	{
-		RunExitList(ref bo, ref bp, ref bq);
+		RunExitList(ref __exit_list_size_m, ref __onexitbegin_m, ref __onexitend_m);
 	}
 
 	/// <summary>
@@ -182,7 +182,7 @@ internal partial class Module1
 	/// <summary>
 	/// CryptoWrapper's destructor: releases the detail buffer at offset 1036 if one is held.
 	/// </summary>
-	internal unsafe static void fa(CryptoWrapper* wrapper)
+	internal unsafe static void ReleaseDetail(CryptoWrapper* wrapper)
 	{
 		if (*(char**)((byte*)wrapper + 1036) != null)
 		{
@@ -192,7 +192,7 @@ internal partial class Module1
 	}
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
 	internal struct Progress
 	{
@@ -205,7 +205,7 @@ namespace b
 	}
 
 	/// <summary>
-	/// Its first four bytes are the e handle that holds the module's load-failure message.
+	/// Its first four bytes are the GCRoot handle that holds the module's load-failure message.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
 	internal struct LanguageSupport
@@ -221,7 +221,7 @@ namespace b
 /// Holds a GCHandle as an int, as Module1.CreateHandle writes it.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct e
+internal struct GCRoot
 {
 }
 

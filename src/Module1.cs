@@ -35,7 +35,7 @@ internal partial class Module1
 	public extern static void Sleep(uint milliseconds);
 
 	[SuppressUnmanagedCodeSecurity]
-	public static void fn(string message, Exception innerException)
+	public static void ThrowLoadFailure(string message, Exception innerException)
 	{
 		throw new Exception(message, innerException);
 	}
@@ -54,7 +54,7 @@ internal partial class Module1
 	/// Throws one exception that holds both, leaving out either one that is null.
 	/// </summary>
 	[SuppressUnmanagedCodeSecurity]
-	public static void fp(Exception innerException, Exception nestedException)
+	public static void ThrowCleanupFailure(Exception innerException, Exception nestedException)
 	{
 		throw new AggregateException(Array.FindAll(new[] { innerException, nestedException }, exception => exception != null));
 	}
@@ -63,7 +63,7 @@ internal partial class Module1
 	/// The handler runs when this domain unloads and when the process exits.
 	/// </summary>
 	[SuppressUnmanagedCodeSecurity]
-	public static void fq(EventHandler handler)
+	public static void RegisterUnloadHandler(EventHandler handler)
 	{
 		AppDomain.CurrentDomain.DomainUnload += handler;
 		AppDomain.CurrentDomain.ProcessExit += handler;
@@ -223,22 +223,22 @@ internal partial class Module1
 	internal static int uninitializeStarted;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State firstInitState;
+	internal static CrtImplementationDetails.Progress.State nativeInitState;
 
 	[FixedAddressValueType]
 	internal static bool initFlag;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State secondInitState;
+	internal static CrtImplementationDetails.Progress.State perProcessInitState;
 
 	[FixedAddressValueType]
 	internal static int moduleInitialized;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State thirdInitState;
+	internal static CrtImplementationDetails.Progress.State appDomainInitState;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State fourthInitState;
+	internal static CrtImplementationDetails.Progress.State uninitializerInitState;
 
 	[FixedAddressValueType]
 	internal static uint __exit_list_size_app_domain;
@@ -307,13 +307,13 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool NeedsInitialization()
 	{
-		return (cy() && !az) || (cz() && !bb && __native_startup_state == __enative_startup_state.__uninitialized);
+		return (HasPerProcess() && !perProcessInitialized) || (HasNative() && !nativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool NeedsUninitialization()
 	{
-		return ba;
+		return isDefaultDomain;
 	}
 
 	internal static void ResetModuleInitialized()
@@ -331,37 +331,37 @@ internal partial class Module1
 		initFlag = false;
 	}
 
-	internal static void ResetThirdInitState()
+	internal static void ResetAppDomainInitState()
 	{
-		thirdInitState = b.Progress.State.NotStarted;
+		appDomainInitState = CrtImplementationDetails.Progress.State.NotStarted;
 	}
 
-	internal static void ResetSecondInitState()
+	internal static void ResetPerProcessInitState()
 	{
-		secondInitState = b.Progress.State.NotStarted;
+		perProcessInitState = CrtImplementationDetails.Progress.State.NotStarted;
 	}
 
-	internal static void ResetFourthInitState()
+	internal static void ResetUninitializerInitState()
 	{
-		fourthInitState = b.Progress.State.NotStarted;
+		uninitializerInitState = CrtImplementationDetails.Progress.State.NotStarted;
 	}
 
-	internal static void ResetFirstInitState()
+	internal static void ResetNativeInitState()
 	{
-		firstInitState = b.Progress.State.NotStarted;
+		nativeInitState = CrtImplementationDetails.Progress.State.NotStarted;
 	}
 
-	internal unsafe static void InitializeDefaultDomain(b.LanguageSupport* languageSupport)
+	internal unsafe static void InitializeDefaultDomain(CrtImplementationDetails.LanguageSupport* languageSupport)
 	{
-		SetHandleTarget((e*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		dc();
+		SetHandleTarget((GCRoot*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		InitializeNativeAndPerProcess();
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static void InitializeUninitializer(b.LanguageSupport* languageSupport)
+	internal unsafe static void InitializeUninitializer(CrtImplementationDetails.LanguageSupport* languageSupport)
 	{
-		SetHandleTarget((e*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
-		fq(new EventHandler(DomainUnload));
+		SetHandleTarget((GCRoot*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
+		RegisterUnloadHandler(new EventHandler(DomainUnload));
 	}
 
 	internal static void UninitializeAppDomain()
@@ -370,20 +370,20 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// _cexit runs only when bk is set. The startup state is then reset so a later load can
-	/// initialize again.
+	/// _cexit runs only when nativeNeedsExit is set. The startup state is then reset so a later load
+	/// can initialize again.
 	/// </summary>
 	internal unsafe static int UninitializeDefaultDomain(void* cookie)
 	{
 		_exit_callback();
-		az = false;
-		if (bk)
+		perProcessInitialized = false;
+		if (nativeNeedsExit)
 		{
 			_cexit();
 			__native_startup_state = __enative_startup_state.__uninitialized;
-			bk = false;
+			nativeNeedsExit = false;
 		}
-		bb = false;
+		nativeInitialized = false;
 		return 0;
 	}
 
@@ -392,42 +392,42 @@ internal partial class Module1
 	internal static void DomainUnload(object source, EventArgs arguments)
 	{
 		// Exchange makes the unload work run at most once, even if the event fires again. Only the
-		// caller that brings bc to zero runs du.
+		// caller that brings domainCount to zero runs UninitializeIfDefaultDomain.
 		if (moduleInitialized != 0 && Interlocked.Exchange(ref uninitializeStarted, 1) == 0)
 		{
-			bool isLast = Interlocked.Decrement(ref bc) == 0;
+			bool isLast = Interlocked.Decrement(ref domainCount) == 0;
 			_app_exit_callback();
 			if (isLast)
 			{
-				du();
+				UninitializeIfDefaultDomain();
 			}
 		}
 	}
 
 	/// <summary>
-	/// Any failure during cleanup is passed to fp together with the exception that triggered it, so
-	/// neither exception is lost.
+	/// Any failure during cleanup is passed to ThrowCleanupFailure together with the exception that
+	/// triggered it, so neither exception is lost.
 	/// </summary>
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[DebuggerStepThrough]
-	internal unsafe static void Cleanup(b.LanguageSupport* languageSupport, Exception innerException)
+	internal unsafe static void Cleanup(CrtImplementationDetails.LanguageSupport* languageSupport, Exception innerException)
 	{
 		try
 		{
-			bool isLast = Interlocked.Decrement(ref bc) == 0;
+			bool isLast = Interlocked.Decrement(ref domainCount) == 0;
 			UninitializeAppDomain();
 			if (isLast)
 			{
-				du();
+				UninitializeIfDefaultDomain();
 			}
 		}
 		catch (Exception nestedException)
 		{
-			fp(innerException, nestedException);
+			ThrowCleanupFailure(innerException, nestedException);
 		}
 		catch
 		{
-			fp(innerException, null);
+			ThrowCleanupFailure(innerException, null);
 		}
 	}
 
@@ -438,23 +438,23 @@ internal partial class Module1
 	/// </summary>
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[DebuggerStepThrough]
-	internal unsafe static void Initialize(b.LanguageSupport* languageSupport)
+	internal unsafe static void Initialize(CrtImplementationDetails.LanguageSupport* languageSupport)
 	{
 		bool counted = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
-			SetHandleTarget((e*)languageSupport, "The C++ module failed to load.\n");
+			SetHandleTarget((GCRoot*)languageSupport, "The C++ module failed to load.\n");
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
 			}
 			finally
 			{
-				Interlocked.Increment(ref bc);
+				Interlocked.Increment(ref domainCount);
 				counted = true;
 			}
-			dr(languageSupport);
+			RunLoadSteps(languageSupport);
 		}
 		catch (Exception exception)
 		{
@@ -462,9 +462,9 @@ internal partial class Module1
 			{
 				Cleanup(languageSupport, exception);
 			}
-			// The message stored in the handle target selects which load failure fn reports. It is
-			// always set before any step that can throw.
-			fn(GetHandleTarget((e*)languageSupport), exception);
+			// The message stored in the handle target selects which load failure ThrowLoadFailure
+			// reports. It is always set before any step that can throw.
+			ThrowLoadFailure(GetHandleTarget((GCRoot*)languageSupport), exception);
 		}
 		catch
 		{
@@ -472,19 +472,19 @@ internal partial class Module1
 			{
 				Cleanup(languageSupport, null);
 			}
-			fn(GetHandleTarget((e*)languageSupport), null);
+			ThrowLoadFailure(GetHandleTarget((GCRoot*)languageSupport), null);
 		}
 	}
 
-	internal unsafe static b.LanguageSupport* CreateLanguageSupport(b.LanguageSupport* languageSupport)
+	internal unsafe static CrtImplementationDetails.LanguageSupport* CreateLanguageSupport(CrtImplementationDetails.LanguageSupport* languageSupport)
 	{
-		CreateHandle((e*)languageSupport);
+		CreateHandle((GCRoot*)languageSupport);
 		return languageSupport;
 	}
 
-	internal unsafe static void DestroyLanguageSupport(b.LanguageSupport* languageSupport)
+	internal unsafe static void DestroyLanguageSupport(CrtImplementationDetails.LanguageSupport* languageSupport)
 	{
-		FreeHandle((e*)languageSupport);
+		FreeHandle((GCRoot*)languageSupport);
 	}
 
 	/// <summary>
@@ -492,7 +492,7 @@ internal partial class Module1
 	/// GetHandleTarget read it back from there, so CreateHandle must run first.
 	/// </summary>
 	[DebuggerStepThrough]
-	internal unsafe static e* CreateHandle(e* handle)
+	internal unsafe static GCRoot* CreateHandle(GCRoot* handle)
 	{
 		IntPtr pointer = (IntPtr)GCHandle.Alloc(null);
 		*(int*)handle = (int)pointer;
@@ -500,7 +500,7 @@ internal partial class Module1
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static void FreeHandle(e* handle)
+	internal unsafe static void FreeHandle(GCRoot* handle)
 	{
 		GCHandle gcHandle = (GCHandle)new IntPtr(*(int*)handle);
 		gcHandle.Free();
@@ -508,14 +508,14 @@ internal partial class Module1
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static e* SetHandleTarget(e* handle, string message)
+	internal unsafe static GCRoot* SetHandleTarget(GCRoot* handle, string message)
 	{
 		GCHandle gcHandle = (GCHandle)new IntPtr(*(int*)handle);
 		gcHandle.Target = message;
 		return handle;
 	}
 
-	internal unsafe static string GetHandleTarget(e* handle)
+	internal unsafe static string GetHandleTarget(GCRoot* handle)
 	{
 		GCHandle gcHandle = (GCHandle)new IntPtr(*(int*)handle);
 		return (string)gcHandle.Target;
@@ -535,14 +535,14 @@ internal partial class Module1
 	internal unsafe static void SetLockObject(object value)
 	{
 		lockHandle = null;
-		eg(value);
+		AllocateLockHandle(value);
 	}
 
 	[DebuggerStepThrough]
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsLockCreated()
 	{
-		return eh() != null;
+		return GetLockObject() != null;
 	}
 
 	/// <summary>
@@ -556,15 +556,15 @@ internal partial class Module1
 		{
 			object value = new object();
 			lockHandle = null;
-			eg(value);
+			AllocateLockHandle(value);
 			lockRefCount = 0;
 		}
 		lockRefCount = lockRefCount + 1;
 	}
 
 	/// <summary>
-	/// Dropping the last reference calls ei. Calls must be paired with AddLockReference, or the
-	/// count goes negative and ei is never reached.
+	/// Dropping the last reference calls FreeLockHandle. Calls must be paired with AddLockReference,
+	/// or the count goes negative and FreeLockHandle is never reached.
 	/// </summary>
 	[DebuggerStepThrough]
 	internal static void RemoveLockReference()
@@ -572,20 +572,20 @@ internal partial class Module1
 		lockRefCount = lockRefCount - 1;
 		if (lockRefCount == 0)
 		{
-			ei();
+			FreeLockHandle();
 		}
 	}
 
 	[DebuggerStepThrough]
 	internal static void EnterLock()
 	{
-		Monitor.Enter(eh());
+		Monitor.Enter(GetLockObject());
 	}
 
 	[DebuggerStepThrough]
 	internal static void ExitLock()
 	{
-		Monitor.Exit(eh());
+		Monitor.Exit(GetLockObject());
 	}
 
 	/// <summary>
@@ -599,7 +599,7 @@ internal partial class Module1
 		bool result = false;
 		if (IsLockCreated())
 		{
-			Monitor.Enter(eh());
+			Monitor.Enter(GetLockObject());
 			result = true;
 		}
 		return result;
@@ -612,7 +612,7 @@ internal partial class Module1
 		bool result = false;
 		if (IsLockCreated())
 		{
-			Monitor.Exit(eh());
+			Monitor.Exit(GetLockObject());
 			result = true;
 		}
 		return result;
@@ -632,7 +632,7 @@ internal partial class Module1
 		lockRefCount = lockRefCount - 1;
 		if (lockRefCount == 0)
 		{
-			ei();
+			FreeLockHandle();
 		}
 	}
 
@@ -647,9 +647,9 @@ internal partial class Module1
 		int result = 0;
 		if (AddLockReferenceAndCheck() == flag)
 		{
-			bp = (void**)_encode_pointer(Marshal.AllocHGlobal(128).ToPointer());
-			bq = bp;
-			bo = 32U;
+			__onexitbegin_m = (void**)_encode_pointer(Marshal.AllocHGlobal(128).ToPointer());
+			__onexitend_m = __onexitbegin_m;
+			__exit_list_size_m = 32U;
 			result = 1;
 		}
 		return result;
@@ -675,7 +675,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static ModuleHandle GetModuleHandle()
 	{
-		return typeof(b.ThisModule).Module.ModuleHandle;
+		return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
 	}
 
 	/// <summary>
@@ -731,12 +731,12 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// fa runs in every case. The memory itself is released only when bit 0 of flags is set, which
-	/// lets the same routine serve objects that are not heap-owned.
+	/// ReleaseDetail runs in every case. The memory itself is released only when bit 0 of flags is
+	/// set, which lets the same routine serve objects that are not heap-owned.
 	/// </summary>
 	internal unsafe static void* DestroyWrapper(CryptoWrapper* wrapper, uint flags)
 	{
-		fa(wrapper);
+		ReleaseDetail(wrapper);
 		if ((flags & 1U) != 0U)
 		{
 			delete(wrapper);
