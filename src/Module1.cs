@@ -643,9 +643,8 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_m()
 	{
-		bool flag = true;
 		int result = 0;
-		if (AddLockReferenceAndCheck() == flag)
+		if (AddLockReferenceAndCheck())
 		{
 			__onexitbegin_m = (void**)_encode_pointer(Marshal.AllocHGlobal(128).ToPointer());
 			__onexitend_m = __onexitbegin_m;
@@ -661,8 +660,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_app_domain()
 	{
-		bool flag = true;
-		if (AddLockReferenceAndCheck() == flag)
+		if (AddLockReferenceAndCheck())
 		{
 			__onexitbegin_app_domain = (void**)_encode_pointer(Marshal.AllocHGlobal(128).ToPointer());
 			__onexitend_app_domain = __onexitbegin_app_domain;
@@ -709,25 +707,22 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static ICryptoWrapper* CopyWrapper(ICryptoWrapper* wrapper, ICryptoWrapper* source)
 	{
-		uint num = 0U;
-		while (num < 512U)
+		uint index = 0U;
+		while (index < 512U)
 		{
-			*(ushort*)((byte*)wrapper + 4 + num * 2U) = *(ushort*)((byte*)source + 4 + num * 2U);
-			num += 1U;
+			*(ushort*)((byte*)wrapper + 4 + index * 2U) = *(ushort*)((byte*)source + 4 + index * 2U);
+			index += 1U;
 		}
 		return wrapper;
 	}
 
 	internal unsafe static void DeleteWrapper(ICryptoWrapper* instance)
 	{
-		CryptoWrapper* ptr = (CryptoWrapper*)instance;
-		void* ptr2;
-		if (ptr != null)
+		CryptoWrapper* wrapper = (CryptoWrapper*)instance;
+		if (wrapper != null)
 		{
-			ptr2 = DestroyWrapper(ptr, 1U);
-			return;
+			DestroyWrapper(wrapper, 1U);
 		}
-		ptr2 = null;
 	}
 
 	/// <summary>
@@ -741,8 +736,7 @@ internal partial class Module1
 		{
 			delete(wrapper);
 		}
-		void* result = wrapper;
-		return result;
+		return wrapper;
 	}
 
 	/// <summary>
@@ -751,8 +745,7 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void AddCertificateToStore(CryptoWrapper* wrapper, X509Certificate2 x509)
 	{
-		X509Store x509Store = null;
-		x509Store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+		X509Store x509Store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 		// The store must be opened ReadWrite, because Add fails on a store opened read-only.
 		x509Store.Open(OpenFlags.ReadWrite);
 		if (!x509Store.Certificates.Contains(x509))
@@ -769,37 +762,28 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static int FilterCodeSigningCertificates(CryptoWrapper* wrapper, X509Certificate2Collection srccoll, X509Certificate2Collection destcoll)
 	{
-		X509Certificate2Collection x509Certificate2Collection = null;
-		X509Certificate2Collection x509Certificate2Collection2 = null;
-		IEnumerator enumerator = null;
-		X509Certificate2 x509Certificate = null;
-		int num = 0;
+		int result = 0;
 		// The OID is the code-signing extended key usage. Passing false to Find keeps certificates
 		// that fail chain validation.
-		x509Certificate2Collection = srccoll.Find(X509FindType.FindByApplicationPolicy, "1.3.6.1.5.5.7.3.3", false);
-		int result;
-		if (x509Certificate2Collection.Count <= 0)
+		X509Certificate2Collection codeSigning = srccoll.Find(X509FindType.FindByApplicationPolicy, "1.3.6.1.5.5.7.3.3", false);
+		if (codeSigning.Count <= 0)
 		{
-			num = 8;
-			result = num;
+			result = 8;
 		}
 		else
 		{
 			DateTime now = DateTime.Now;
 			// FindByTimeValid uses local time, so each certificate's validity window is checked
 			// against this machine's clock.
-			x509Certificate2Collection2 = x509Certificate2Collection.Find(X509FindType.FindByTimeValid, now, false);
-			if (x509Certificate2Collection2.Count <= 0)
+			X509Certificate2Collection validNow = codeSigning.Find(X509FindType.FindByTimeValid, now, false);
+			if (validNow.Count <= 0)
 			{
-				num = 9;
-				result = num;
+				result = 9;
 			}
 			else
 			{
-				enumerator = x509Certificate2Collection2.GetEnumerator();
-				while (enumerator.MoveNext())
+				foreach (X509Certificate2 x509Certificate in validNow)
 				{
-					x509Certificate = (X509Certificate2)enumerator.Current;
 					if (x509Certificate.HasPrivateKey)
 					{
 						destcoll.Add(x509Certificate);
@@ -809,9 +793,8 @@ internal partial class Module1
 				// call also prevent result 10.
 				if (destcoll.Count <= 0)
 				{
-					num = 10;
+					result = 10;
 				}
-				result = num;
 			}
 		}
 		return result;
@@ -823,24 +806,22 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static int FindCertificateByThumbprint(CryptoWrapper* wrapper, char* thumbprint)
 	{
-		int num = 7;
+		int result = 7;
 		// Clears the 512-character message buffer at offset 4 so a message from an earlier call is
 		// never read back after a success.
 		wmemset((char*)((byte*)wrapper + 4), '\0', 512U);
-		int result;
 		try
 		{
 			X509Store x509Store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 			x509Store.Open(OpenFlags.OpenExistingOnly);
 			X509Certificate2Collection certificates = x509Store.Certificates;
-			foreach (object obj in certificates)
+			foreach (X509Certificate2 x509Certificate in certificates)
 			{
-				X509Certificate2 x509Certificate = (X509Certificate2)obj;
 				// The comparison ignores case, so a lowercase hex thumbprint still matches the
 				// uppercase form the certificate reports.
 				if (x509Certificate.Thumbprint.Equals(new string(thumbprint), StringComparison.CurrentCultureIgnoreCase))
 				{
-					num = 0;
+					result = 0;
 					break;
 				}
 			}
@@ -850,19 +831,18 @@ internal partial class Module1
 		{
 			// The exception text is copied into the wrapper's message buffer. wcscpy_s is given
 			// 512 characters, which matches the buffer that was cleared above.
-			IntPtr num2 = Marshal.StringToHGlobalUni(ex.Message);
-			wcscpy_s((char*)((byte*)wrapper + 4), 512U, (char*)num2);
-			Marshal.FreeHGlobal(num2);
-			num = 5;
+			IntPtr message = Marshal.StringToHGlobalUni(ex.Message);
+			wcscpy_s((char*)((byte*)wrapper + 4), 512U, (char*)message);
+			Marshal.FreeHGlobal(message);
+			result = 5;
 		}
 		catch (Exception ex2)
 		{
-			IntPtr num3 = Marshal.StringToHGlobalUni(ex2.Message);
-			wcscpy_s((char*)((byte*)wrapper + 4), 512U, (char*)num3);
-			Marshal.FreeHGlobal(num3);
-			num = 1;
+			IntPtr message = Marshal.StringToHGlobalUni(ex2.Message);
+			wcscpy_s((char*)((byte*)wrapper + 4), 512U, (char*)message);
+			Marshal.FreeHGlobal(message);
+			result = 1;
 		}
-		result = num;
 		return result;
 	}
 
@@ -873,7 +853,6 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static int GetPermissionDetail(CryptoWrapper* wrapper, char* psname, char* capname, char** detail)
 	{
-		string text = null;
 		// The detail buffer at offset 1036 belongs to the wrapper. It is released here and
 		// released again whenever a later call replaces it.
 		if (*(char**)((byte*)wrapper + 1036) != null)
@@ -881,7 +860,7 @@ internal partial class Module1
 			delete(*(void**)((byte*)wrapper + 1036));
 			*(char**)((byte*)wrapper + 1036) = null;
 		}
-		text = new string(psname);
+		string text = new string(psname);
 		IEnumerator policyLevels = SecurityManager.PolicyHierarchy();
 		while (policyLevels.MoveNext())
 		{
@@ -891,31 +870,29 @@ internal partial class Module1
 			if (policyLevel.Label == "Machine")
 			{
 				IList namedPermissionSets = policyLevel.NamedPermissionSets;
-				foreach (object obj2 in namedPermissionSets)
+				foreach (NamedPermissionSet namedPermissionSet in namedPermissionSets)
 				{
-					NamedPermissionSet namedPermissionSet = (NamedPermissionSet)obj2;
 					if (namedPermissionSet.Name == text)
 					{
-						string text2 = new string(capname);
-						foreach (object obj3 in namedPermissionSet)
+						string permissionName = new string(capname);
+						foreach (CodeAccessPermission codeAccessPermission in namedPermissionSet)
 						{
-							CodeAccessPermission codeAccessPermission = (CodeAccessPermission)obj3;
 							// The permission is matched by the short type name, without the
 							// namespace, and the match is case-sensitive.
-							if (codeAccessPermission.GetType().Name == text2)
+							if (codeAccessPermission.GetType().Name == permissionName)
 							{
 								text = codeAccessPermission.ToString();
 								// Line breaks become spaces so the caller gets the permission's
 								// text on a single line.
 								text = text.Replace('\n', ' ');
 								text = text.Replace('\r', ' ');
-								uint num = (uint)(text.Length + 1);
-								IntPtr num2 = Marshal.StringToHGlobalUni(text);
-								*(char**)((byte*)wrapper + 1036) = (char*)@new((num <= 2147483647U) ? (num * 2U) : uint.MaxValue);
-								// The size passed to wcscpy_s is in characters (11 in the example
-								// above), which matches the 22-byte allocation.
-								wcscpy_s(*(char**)((byte*)wrapper + 1036), (uint)(text.Length + 1), (char*)num2);
-								Marshal.FreeHGlobal(num2);
+								uint length = (uint)(text.Length + 1);
+								IntPtr copy = Marshal.StringToHGlobalUni(text);
+								*(char**)((byte*)wrapper + 1036) = (char*)@new((length <= 2147483647U) ? (length * 2U) : uint.MaxValue);
+								// The size passed to wcscpy_s is in characters, which matches the
+								// allocation of two bytes a character.
+								wcscpy_s(*(char**)((byte*)wrapper + 1036), length, (char*)copy);
+								Marshal.FreeHGlobal(copy);
 								*detail = *(char**)((byte*)wrapper + 1036);
 								return 0;
 							}
